@@ -110,6 +110,7 @@ namespace Infragistics.Controls.Editors.XamCalendarDesign
                     {
                         stream.Write( data, 0, data.Length );
                     }
+                    request.GetResponse().Close();
                 }
                 if ( isLogging )
                 {
