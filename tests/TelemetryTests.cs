@@ -42,6 +42,7 @@ namespace Infragistics.Controls.Editors.XamCalendarDesign.Tests
         public void Dispose()
         {
             _listener.Close();
+            Registry.CurrentUser.DeleteSubKeyTree( "Software\\Infragistics\\Feedback", false );
         }
 
         // Waits for each record expected, then a second for any more.

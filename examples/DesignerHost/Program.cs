@@ -19,10 +19,11 @@ internal static class Program
         foreach ( FeatureAttribute feature in table.GetCustomAttributes( typeof( XamCalendar ) ).OfType<FeatureAttribute>() )
         {
             object provider = Activator.CreateInstance( feature.FeatureProviderType );
-            for ( int i = 0; i < 2 && provider is DefaultInitializer; i++ )
+            if ( provider is DefaultInitializer initializer )
             {
-                ( ( DefaultInitializer )provider ).InitializeDefaults( Place(), new EditingContext() );
-                Console.WriteLine( "Placed a XamCalendar" );
+                initializer.InitializeDefaults( Place(), new EditingContext() );
+                initializer.InitializeDefaults( Place(), new EditingContext() );
+                Console.WriteLine( "Placed two XamCalendar controls" );
             }
             if ( provider is DesignModeValueProvider values )
             {
