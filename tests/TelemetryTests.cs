@@ -19,7 +19,7 @@ namespace Infragistics.Controls.Editors.XamCalendarDesign.Tests
     // One class, so that its tests take the registry, the proxy and the log in turn; each starts opted in and logging.
     public class TelemetryTests : IDisposable
     {
-        private const string Feedback = "HKEY_CURRENT_USER\\Software\\Infragistics\\Feedback", Id = "6f1c2e4a-0000-4000-8000-000000000001";
+        private const string Key = "Software\\Infragistics\\Feedback", Feedback = "HKEY_CURRENT_USER\\" + Key, Id = "6f1c2e4a-0000-4000-8000-000000000001";
         private static readonly string LogPath = Path.GetTempPath() + "IGTelemetryLog.txt";
         private static readonly Assembly Who = typeof( TelemetryTests ).Assembly;
         private readonly HttpListener _listener = new HttpListener();
@@ -42,7 +42,7 @@ namespace Infragistics.Controls.Editors.XamCalendarDesign.Tests
         public void Dispose()
         {
             _listener.Close();
-            Registry.CurrentUser.DeleteSubKeyTree( "Software\\Infragistics\\Feedback", false );
+            Registry.CurrentUser.DeleteSubKeyTree( Key, false );
         }
 
         // Waits for each record expected, then a second for any more.
