@@ -111,7 +111,8 @@ namespace Infragistics.Controls.Editors.XamCalendarDesign.Tests
         public void XamCalendarCarriesTheTwoFeaturesAndItsPropertiesTheCategory()
         {
             Assert.Equal( new[] { typeof( TelemetryDefaultInitializer ), typeof( TelemetryDesignModeValueProvider ) }, Features().Select( feature => feature.GetType() ) );
-            Assert.All( typeof( XamCalendar ).GetProperties(), property => Assert.IsType<CategoryAttributeAnalytics>( Assert.Single( Table().GetCustomAttributes( typeof( XamCalendar ), property.Name ) ) ) );
+            AttributeTable table = Table();
+            Assert.All( typeof( XamCalendar ).GetProperties(), property => Assert.IsType<CategoryAttributeAnalytics>( Assert.Single( table.GetCustomAttributes( typeof( XamCalendar ), property.Name ) ) ) );
         }
 
         [Fact]
@@ -142,9 +143,10 @@ namespace Infragistics.Controls.Editors.XamCalendarDesign.Tests
         [Fact]
         public void ReadingACategoryReturnsItAndSendsOnce()
         {
+            AttributeTable table = Table();
             foreach ( PropertyInfo property in typeof( XamCalendar ).GetProperties() )
             {
-                Assert.Equal( "Calendar", Table().GetCustomAttributes( typeof( XamCalendar ), property.Name ).OfType<CategoryAttribute>().Single().Category );
+                Assert.Equal( "Calendar", table.GetCustomAttributes( typeof( XamCalendar ), property.Name ).OfType<CategoryAttribute>().Single().Category );
             }
             Assert.Contains( "Properties XamCalendar", Assert.Single( Receive( 1 ) ) );
         }
