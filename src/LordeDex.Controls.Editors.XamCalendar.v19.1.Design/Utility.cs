@@ -56,7 +56,7 @@ namespace Infragistics.Controls.Editors.XamCalendarDesign
 
         internal static void ThreadSendWebRequest( object stateInfo )
         {
-            bool anyonyMousFeedback = false;
+            bool anonymousFeedback = false;
             bool isLogging = false;
             string guid = string.Empty;
             try
@@ -68,7 +68,7 @@ namespace Infragistics.Controls.Editors.XamCalendarDesign
                     object AnonymousFeedbackObject = baseKey.GetValue( "AnonymousFeedback" );
                     if ( AnonymousFeedbackObject != null )
                     {
-                        anyonyMousFeedback = Convert.ToBoolean( AnonymousFeedbackObject );
+                        anonymousFeedback = Convert.ToBoolean( AnonymousFeedbackObject );
                     }
                     object loggingObject = baseKey.GetValue( "Logging" );
                     if ( loggingObject != null )
@@ -85,7 +85,7 @@ namespace Infragistics.Controls.Editors.XamCalendarDesign
                 {
                     Log( "Start: " + ( ( RequestData )stateInfo ).Who.FullName );
                 }
-                if ( anyonyMousFeedback )
+                if ( anonymousFeedback )
                 {
                     // Create a request using a URL that can receive the data. 
                     Version requestDataVersion = ( ( RequestData )stateInfo ).Who.GetName().Version;
