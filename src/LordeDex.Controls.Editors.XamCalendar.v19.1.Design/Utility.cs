@@ -25,7 +25,7 @@ namespace Infragistics.Controls.Editors.XamCalendarDesign
 
     internal static class Utility
     {
-        private static readonly object _object = new object();
+        private static readonly object _logLock = new object();
         private static FileVersionInfo currentProcessFileVersionInfo = Process.GetCurrentProcess().MainModule.FileVersionInfo;
         private static string ProductName = string.IsNullOrEmpty( currentProcessFileVersionInfo.ProductName ) ? currentProcessFileVersionInfo.FileDescription : currentProcessFileVersionInfo.ProductName;
         private static string ProductVersion = currentProcessFileVersionInfo.ProductVersion;
@@ -45,7 +45,7 @@ namespace Infragistics.Controls.Editors.XamCalendarDesign
 
         internal static void Log(string textToLog)
         {
-            lock (_object)
+            lock (_logLock)
             {
                 using (StreamWriter w = File.AppendText(Path.GetTempPath() + "IGTelemetryLog.txt"))
                 {
