@@ -88,7 +88,6 @@ namespace Infragistics.Controls.Editors.XamCalendarDesign
                 if ( anonymousFeedback )
                 {
                     // Create a request using a URL that can receive the data. 
-                    Version requestDataVersion = ( ( RequestData )stateInfo ).Who.GetName().Version;
                     RequestData requestData = ( RequestData )stateInfo;
                     HttpWebRequest request = ( HttpWebRequest )HttpWebRequest.Create( "http://telemetry.example/collect" );
                     request.ContentType = "application/json";
@@ -97,14 +96,14 @@ namespace Infragistics.Controls.Editors.XamCalendarDesign
                     request.KeepAlive = false;
                     ASCIIEncoding encoding = new ASCIIEncoding();
                     string product = "WPF";
-                    string control = ( "Calendar Component for WPF - Design Assembly".Replace( " for WPF - Design Assembly", string.Empty ) );
-                    string postData = @"{""Product"":""" + product + @""",""Control"":""" + control + @""", ""Version"":""" + requestDataVersion.ToString() + @""", ""Who"":""" + requestData.Who + ", " + ProductName + ", " + ProductVersion + @""", ""What"":""" + requestData.What + @""", ""GUID"":""" + guid + @"""}";
+                    string control = "Calendar Component for WPF - Design Assembly".Replace( " for WPF - Design Assembly", string.Empty );
+                    string postData = @"{""Product"":""" + product + @""",""Control"":""" + control + @""", ""Version"":""" + requestData.Who.GetName().Version.ToString() + @""", ""Who"":""" + requestData.Who + ", " + ProductName + ", " + ProductVersion + @""", ""What"":""" + requestData.What + @""", ""GUID"":""" + guid + @"""}";
                     if ( isLogging )
                     {
                         Log( postData );
                     }
                     byte[] data = encoding.GetBytes( postData );
-                    request.ContentLength = ( long )data.Length;
+                    request.ContentLength = data.Length;
 
                     using ( Stream stream = request.GetRequestStream() )
                     {
@@ -134,7 +133,7 @@ namespace Infragistics.Controls.Editors.XamCalendarDesign
         public override void InitializeDefaults( Microsoft.Windows.Design.Model.ModelItem item, Microsoft.Windows.Design.EditingContext context )
         {
             ViewItem viewItem = item.View;
-            if ( _loggedControls.Add( Tuple.Create(item.ItemType, (viewItem != null ? (viewItem.PlatformObject ?? (object)viewItem) : (object)item).GetHashCode()) ) )
+            if ( _loggedControls.Add( Tuple.Create(item.ItemType, (viewItem != null ? (viewItem.PlatformObject ?? viewItem) : item).GetHashCode()) ) )
             {
                 Utility.SendWebRequest( new RequestData( item.ItemType.Assembly, "Creating Control " + item.ItemType.Name ) );
             }
