@@ -172,8 +172,7 @@ namespace Infragistics.Controls.Editors.XamCalendarDesign
             }
             else
             {
-                 var ft = new Microsoft.Windows.Design.Metadata.TypeIdentifier("http://schemas.microsoft.com/winfx/2006/xaml/presentation", "FrameworkElement");       
-                 this.Properties.Add( ft, "FlowDirection" );
+                this.Properties.Add( new Microsoft.Windows.Design.Metadata.TypeIdentifier( "http://schemas.microsoft.com/winfx/2006/xaml/presentation", "FrameworkElement" ), "FlowDirection" );
             }
         }
 
